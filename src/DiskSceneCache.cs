@@ -72,7 +72,7 @@ namespace GalacticDisk
             }
         }
 
-        private static bool IsUsable(GameScenes scene)
+        internal static bool IsUsable(GameScenes scene)
         {
             return scene == GameScenes.FLIGHT || scene == GameScenes.TRACKSTATION ||
                 scene == GameScenes.SPACECENTER;

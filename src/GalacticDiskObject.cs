@@ -107,7 +107,7 @@ namespace GalacticDisk
         private void PrepareNativeOpacity(Camera camera)
         {
             if (!isActiveAndEnabled || config == null ||
-                config.renderMode != DiskRenderMode.Native ||
+                config.renderMode != DiskRenderMode.Particles ||
                 material == null || psR == null || !psR.enabled ||
                 !DiskCamera.RendersDisk(camera, transform) ||
                 (stableParticles != null && stableParticles.enabled))
@@ -261,7 +261,7 @@ namespace GalacticDisk
             if (transform.localScale != Vector3.one)
                 transform.localScale = Vector3.one;
 
-            if (config.renderMode == DiskRenderMode.Native &&
+            if (config.renderMode == DiskRenderMode.Particles &&
                 renderRoot != null)
             {
                 // For example, objectScale 2 and renderScale 0.5 give a root scale of 1.
@@ -352,7 +352,7 @@ namespace GalacticDisk
         /// <summary>Uploads generated star transforms to the native particle system.</summary>
         public void UpdateDisk()
         {
-            if (config == null || config.renderMode != DiskRenderMode.Native || ps == null || psR == null)
+            if (config == null || config.renderMode != DiskRenderMode.Particles || ps == null || psR == null)
                 return;
 
             var em = ps.emission;
