@@ -122,13 +122,13 @@ namespace GalacticDisk
             for (int a = 0; a < settings.armCount; a++) { pick -= (a & 1) == 0 ? 1 : settings.secondaryArmStrength; if (pick <= 0) return a; }
             return 0;
         }
-        static float Next(System.Random random) { return (float)random.NextDouble(); }
+        internal static float Next(System.Random random) { return (float)random.NextDouble(); }
 
         /// <summary>
         /// Box–Muller transform. The 1e-6 floor keeps Log away from 0, which caps the magnitude
         /// near 5.26.
         /// </summary>
-        static float Gaussian(System.Random random)
+        internal static float Gaussian(System.Random random)
         {
             return Mathf.Sqrt(-2f * Mathf.Log(Mathf.Max(1e-6f, Next(random)))) *
                    Mathf.Cos(2f * Mathf.PI * Next(random));
