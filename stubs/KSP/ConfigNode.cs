@@ -11,7 +11,6 @@ public class ConfigNode
     readonly List<ConfigNode> nodes = new List<ConfigNode>();
     public string name;
 
-    public ConfigNode() : this("") { }
     public ConfigNode(string name) { this.name = name; }
 
     public void AddValue(string key, string value) { values.Add(new KeyValuePair<string, string>(key, value)); }

@@ -10,7 +10,8 @@ public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, EDITOR = 6,
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { EveryScene = -1, MainMenu = 2, SpaceCentre = 5, Flight = 7, TrackingStation = 8 }
+    // Values of scene-bound startups equal their GameScenes.
+    public enum Startup { EveryScene = -1, MainMenu = 2 }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }

@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemCullingMode { Automatic = 0, AlwaysSimulate = 3 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemCullingMode { AlwaysSimulate = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
+    public enum ParticleSystemScalingMode { Local = 1 }
 
     public sealed class ParticleSystem : Component
     {
@@ -46,18 +46,15 @@ namespace UnityEngine
 
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
-        public bool isPlaying { get; private set; }
-        public bool isPaused { get; private set; }
         public int particleCount { get { return particles.Length; } }
-        public void Play(bool withChildren) { isPlaying = true; isPaused = false; }
-        public void Pause(bool withChildren) { isPaused = true; isPlaying = false; }
+        public void Play(bool withChildren) { }
+        public void Pause(bool withChildren) { }
         public void SetParticles(Particle[] source, int size)
         {
             int count = Math.Max(0, Math.Min(Math.Min(size, source.Length), maxParticles));
             particles = new Particle[count];
             Array.Copy(source, particles, count);
         }
-        public int GetParticles(Particle[] target) { int n = Math.Min(target.Length, particles.Length); Array.Copy(particles, target, n); return n; }
     }
 
     public sealed class ParticleSystemRenderer : Renderer

@@ -9,12 +9,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
+    public enum CameraType { Game = 1 }
     public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -121,9 +121,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { values[name] = value; }
         public void SetVectorArray(string name, Vector4[] value) { values[name] = (Vector4[])value.Clone(); }
         public float GetFloat(string name) { return Get<float>(name); }
-        public Vector4 GetVector(string name) { return Get<Vector4>(name); }
         public Color GetColor(string name) { return Get<Color>(name); }
-        public Matrix4x4 GetMatrix(string name) { return Get<Matrix4x4>(name); }
         public Texture GetTexture(string name) { return Get<Texture>(name); }
         public bool HasProperty(string name) { return values.ContainsKey(name); }
         T Get<T>(string name) { object value; return values.TryGetValue(name, out value) && value is T ? (T)value : default(T); }
@@ -150,7 +148,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { properties.SetTexture(name, value); }
         public void SetVectorArray(string name, Vector4[] value) { properties.SetVectorArray(name, value); }
         public float GetFloat(string name) { return properties.GetFloat(name); }
-        public Vector4 GetVector(string name) { return properties.GetVector(name); }
         public Color GetColor(string name) { return properties.GetColor(name); }
         public Texture GetTexture(string name) { return properties.GetTexture(name); }
         public bool HasProperty(string name) { return properties.HasProperty(name); }
@@ -307,11 +304,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum CameraEvent { BeforeForwardOpaque = 2, AfterSkybox = 8, BeforeForwardAlpha = 10, AfterForwardAlpha = 11, AfterEverything = 20 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum CameraEvent { BeforeForwardAlpha = 10 }
+    public enum IndexFormat { UInt16 = 0 }
+    public enum ShadowCastingMode { Off = 0 }
+    public enum LightProbeUsage { Off = 0 }
+    public enum ReflectionProbeUsage { Off = 0 }
 
     /// <summary>One recorded DrawMesh, with a copy of the property block's values at record time.</summary>
     public sealed class DrawCall
