@@ -42,7 +42,10 @@ namespace GalacticDisk
                     owner.volume.Initialize(config);
                     return;
                 }
-                GalaxyStar[] stars = GalaxyStarGenerator.Generate(VolumeConfig.SettingsFor(config), null);
+                // rendererVersion only affects Volumetric mode, so Particles stars use version 1.
+                GalaxySettings settings = VolumeConfig.SettingsFor(config);
+                settings.rendererVersion = 1;
+                GalaxyStar[] stars = GalaxyStarGenerator.Generate(settings, null);
                 owner.particles = new ParticleSystem.Particle[stars.Length];
                 // The particle system is paused, so a lifetime that never runs out keeps each star.
                 for (int i = 0; i < stars.Length; i++)

@@ -75,7 +75,10 @@ namespace GalacticDisk
             return config;
         }
 
-        /// <summary>Reads the opacity multipliers present in node; a negative one refuses the definition.</summary>
+        /// <summary>
+        /// Reads the opacity multipliers present in node. A bad one is kept, for ConfigEditor to
+        /// list and for the disk's build to refuse.
+        /// </summary>
         public static void ReadOpacity(ConfigNode node, GalaxyConfig config)
         {
             foreach (string name in DiskOpacity.Fields)
@@ -84,7 +87,6 @@ namespace GalacticDisk
                 if (node.HasValue(name) && VolumeConfig.TryParse(typeof(float), node.GetValue(name), out value))
                     typeof(GalaxyConfig).GetField(name).SetValue(config, value);
             }
-            DiskOpacity.Validate(config);
         }
     }
 }

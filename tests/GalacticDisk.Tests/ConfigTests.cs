@@ -29,9 +29,8 @@ namespace GalacticDisk.Tests
             Assert.Equal(new[] { "Line 3: galaxyRadius: expected a finite number; got 'NaN'.", "Line 4: renderMode: expected Particles or Volumetric; got '7'.",
                 "Line 5: colorArms: expected three or four finite RGB(A) values; got '1, 2'." },
                 Read("GalacticDiskDefinition {\nplanet = Kerbin\ngalaxyRadius = NaN\nrenderMode = 7\ncolorArms = 1, 2\n}").errors.ToArray());
-            Assert.Equal(new[] { "Could not read config: insideOpacityMultiplier must be finite and nonnegative." },
-                Read("GalacticDiskDefinition {\nplanet = Kerbin\ninsideOpacityMultiplier = -1\n}").errors.ToArray());
-            Assert.Equal(new[] { "planet: select an existing celestial body." }, Read("GalacticDiskDefinition {\nplanet = Eeloo\n}").errors.ToArray());
+            Assert.Equal(new[] { "planet: select an existing celestial body.", "galaxyRadius must be positive.", "insideOpacityMultiplier must be finite and nonnegative." },
+                Read("GalacticDiskDefinition {\nplanet = Eeloo\ngalaxyRadius = -3\ninsideOpacityMultiplier = -1\n}").errors.ToArray());
         }
 
         [Fact]

@@ -76,18 +76,21 @@ namespace GalacticDisk.Tests
         [Fact]
         public void RendererVersionTwoSwitchesVolumeShaderAndStructure()
         {
-            using (var game = new Game(Volumetric("Kerbin", "rendererVersion = 2")))
+            using (var game = new Game(Volumetric("Kerbin", "rendererVersion = 2"), Def(Galaxy, "planet = Mun", "starCount = 500", "rendererVersion = 2")))
             {
                 game.Load(GameScenes.SPACECENTER);
                 Camera camera = game.Camera("near", game.Scaled(game.Kerbin) + Back);
                 game.Frames(2);
-                Material volume = Game.Draws(camera)[0].material;
-                Assert.Equal("GalacticDisk/galaxyvolumev2", volume.shader.name);
+                Material volume = DrawsWith(camera, "galaxyvolumev2")[0].material;
                 Assert.True(volume.HasProperty("_ArmPhaseA"));
                 var settings = VolumeConfig.SettingsFor(Game.Disk("Kerbin").config);
                 GalaxyStar[] second = GalaxyStarGenerator.Generate(settings, null);
                 settings.rendererVersion = 1;
                 Assert.NotEqual(GalaxyStarGenerator.Generate(settings, null)[1999].position, second[1999].position);
+                // A Particles galaxy keeps its version 1 arms.
+                settings = VolumeConfig.SettingsFor(Game.Disk("Mun").config);
+                settings.rendererVersion = 1;
+                Assert.Equal(GalaxyStarGenerator.Generate(settings, null)[499].position, Game.Disk("Mun").particles[499].position);
             }
         }
 

@@ -205,7 +205,7 @@ namespace GalacticDisk.Tests
         }
 
         [Fact]
-        public void CloudFieldsAreDeterministicAndRingsStayInTheirBand()
+        public void CloudFieldsAreDeterministicAndBlobsStayInTheirBand()
         {
             var extents = new Vector3(100, 14, 100);
             GalaxyCloudField field = GalaxyCloudCache.Acquire(Small(), extents, true);
@@ -219,6 +219,11 @@ namespace GalacticDisk.Tests
             Assert.Contains(pixels, p => p.g > 0);
             Assert.Contains(pixels, p => p.b > 0);
             GalaxyCloudCache.Release(again);
+            // Clumped regions are pulled back inside the galaxy's rim.
+            var wide = new GalaxySettings { seed = 777, galaxyRadius = 250 };
+            GalaxyCloudField rim = GalaxyCloudCache.Acquire(wide, extents, false);
+            foreach (Vector4 region in rim.regions) Assert.True(new Vector2(region.x, region.z).magnitude <= wide.starFormationOuterRadius * 250 + 1e-3f);
+            GalaxyCloudCache.Release(rim);
 
             GalaxySettings ring = Small();
             ring.isRing = true; ring.innerRingRadius = 50;

@@ -29,7 +29,7 @@ namespace GalacticDisk.Tests
                 game.Load(GameScenes.FLIGHT);
                 game.Frames(1);
                 string log = game.Log.ToString();
-                Assert.Equal(1, Count(log, "Skipped the definition for \"Mun\": atmosphereOpacityMultiplier must be finite and nonnegative."));
+                Assert.Equal(2, Count(log, "Could not create the disk for \"Mun\": System.ArgumentException: atmosphereOpacityMultiplier must be finite and nonnegative."));
                 Assert.Equal(2, Count(log, "No celestial body named \"Eeloo\""));
                 Assert.DoesNotContain("Moho", log);
                 Assert.Equal(1, Count(log, "Updated 100 stars"));
