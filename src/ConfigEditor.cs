@@ -110,7 +110,7 @@ namespace GalacticDisk
             }
 
             var name = tokens[0].Value;
-            if (name != GalaxyNode && name != "GalacticDiskRingDefinition")
+            if (name != GalaxyNode && name != RingConfig.NodeName)
                 result.errors.Add("Line " + tokens[0].Key + ": expected GalacticDiskDefinition or GalacticDiskRingDefinition.");
             if (tokens[1].Value != "{") result.errors.Add("Line " + tokens[1].Key + ": expected an opening brace.");
 
@@ -146,7 +146,7 @@ namespace GalacticDisk
             // Structural errors stop here, before any key is type-checked.
             if (result.errors.Count > 0) return result;
 
-            return ReadValues(name == "GalacticDiskRingDefinition", values, true, lines);
+            return ReadValues(name == RingConfig.NodeName, values, true, lines);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace GalacticDisk
         {
             var result = new ConfigEditorResult();
             var schema = Schema(ring);
-            var node = new ConfigNode(ring ? "GalacticDiskRingDefinition" : GalaxyNode);
+            var node = new ConfigNode(ring ? RingConfig.NodeName : GalaxyNode);
             foreach (var entry in values)
             {
                 var where = lines != null && lines.ContainsKey(entry.Key)
@@ -343,8 +343,8 @@ namespace GalacticDisk
         {
             var result = new List<string>();
             if (fields.isRing != text.isRing)
-                result.Add("definition: fields = " + (fields.isRing ? "GalacticDiskRingDefinition" : GalaxyNode)
-                    + "; config = " + (text.isRing ? "GalacticDiskRingDefinition" : GalaxyNode));
+                result.Add("definition: fields = " + (fields.isRing ? RingConfig.NodeName : GalaxyNode)
+                    + "; config = " + (text.isRing ? RingConfig.NodeName : GalaxyNode));
             foreach (var entry in Schema(fields.isRing))
             {
                 // Legacy keys are skipped, because their values live in the replacement fields

@@ -118,7 +118,7 @@ namespace GalacticDisk
                     state.stats.detailedDisks++; state.stats.detailDraws += entry.detailDraws; continue;
                 }
                 // Start a new batch once the current one is full.
-                if (pending != null && pending.Count == 16000) FinishBatch(camera, state, ref pending);
+                if (pending != null && pending.Count == DistantGalaxyBatch.Capacity) FinishBatch(camera, state, ref pending);
                 if (pending == null) { if (state.batches.Count <= state.stats.dotBatches) state.batches.Add(new DistantGalaxyBatch()); pending = state.batches[state.stats.dotBatches]; pending.Clear(); }
                 pending.Add(entry.dotData); state.stats.dotDisks++;
             }
