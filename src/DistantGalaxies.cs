@@ -185,15 +185,15 @@ namespace GalacticDisk
             // Row 3 of the projection gives the homogeneous divisor. The position was divided by
             // objectScale, so the translation column is divided too, and the common factor cancels
             // in the division below.
-            double clipX = projection.m30 * viewX + projection.m31 * viewY +
+            double clipW = projection.m30 * viewX + projection.m31 * viewY +
                 projection.m32 * viewZ + (double)projection.m33 / config.objectScale;
-            double ndcX = projection.m00 * viewX + projection.m01 * viewY +
+            double clipX = projection.m00 * viewX + projection.m01 * viewY +
                 projection.m02 * viewZ + (double)projection.m03 / config.objectScale;
-            double ndcY = projection.m10 * viewX + projection.m11 * viewY +
+            double clipY = projection.m10 * viewX + projection.m11 * viewY +
                 projection.m12 * viewZ + (double)projection.m13 / config.objectScale;
             // A near clip plane makes radial pixel size unbounded. Cover the
             // full galaxy sphere whenever its nearest point intersects that plane.
-            double perspectiveNear = Math.Abs(clipX) - sphereRadius * Math.Sqrt(
+            double perspectiveNear = Math.Abs(clipW) - sphereRadius * Math.Sqrt(
                 (double)projection.m30 * projection.m30 +
                 (double)projection.m31 * projection.m31 +
                 (double)projection.m32 * projection.m32);
@@ -229,7 +229,7 @@ namespace GalacticDisk
             // x and y are normalized device coordinates. z is view depth back in unscaled units,
             // kept just inside the far plane.
             view.position = new Vector3(
-                (float)(ndcX / clipX), (float)(ndcY / clipX),
+                (float)(clipX / clipW), (float)(clipY / clipW),
                 (float)Math.Min(-viewZ * config.objectScale, camera.farClipPlane * 0.99999));
         }
 

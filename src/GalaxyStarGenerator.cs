@@ -64,8 +64,8 @@ namespace GalacticDisk
                         }
                         // The spread narrows as armConcentration goes from 0 to 1: from 0.6 to
                         // 0.05 of armWidth. The offset is then clamped to ±armWidth.
-                        float paint = settings.armWidth * Mathf.Lerp(.6f, .05f, settings.armConcentration);
-                        angle += Mathf.Clamp(Gaussian(random) * paint, -settings.armWidth, settings.armWidth);
+                        float spread = settings.armWidth * Mathf.Lerp(.6f, .05f, settings.armConcentration);
+                        angle += Mathf.Clamp(Gaussian(random) * spread, -settings.armWidth, settings.armWidth);
                     }
                     else angle = Next(random) * Mathf.PI * 2f;
                     if (settings.isRing) radius = Mathf.Clamp(radius, settings.innerRingRadius, settings.galaxyRadius);

@@ -275,9 +275,9 @@ namespace GalacticDisk
         {
             RestoreSkybox();
             if (DiskRoot != null) {
-                GalacticDiskObject generator = DiskRoot.GetComponent<GalacticDiskObject>();
-                if (generator != null)
-                    generator.ReleaseRenderer();
+                GalacticDiskObject disk = DiskRoot.GetComponent<GalacticDiskObject>();
+                if (disk != null)
+                    disk.ReleaseRenderer();
                 DiskRoot.SetActive(false);
                 GalacticDiskObject.Release(DiskRoot);
             }

@@ -119,8 +119,8 @@ namespace GalacticDisk
             // recorded.
             if (draws.distant.detail <= 0f)
             {
-                if (distant.TryGetDraw(camera, draws.distant, opacity, out DistantGalaxy.DrawData budgetedDot))
-                    DiskRenderOrder.SubmitDot(camera, this, draws.commands, budgetedDot);
+                if (distant.TryGetDraw(camera, draws.distant, opacity, out DistantGalaxy.DrawData distantDraw))
+                    DiskRenderOrder.SubmitDot(camera, this, draws.commands, distantDraw);
                 else DiskRenderOrder.Hide(camera, draws.commands);
                 return;
             }
