@@ -215,9 +215,8 @@ namespace GalacticDisk
                 Math.Min(view.pixels, config.distantDotStartPixels));
             // Dots smaller than the configured size fade by area. Example: 2 pixels with size 4
             // give 0.25.
-            float coverage = (float)Math.Min(1, pixels * pixels /
+            view.fade = (float)Math.Min(1, pixels * pixels /
                 (config.distantDotSize * config.distantDotSize));
-            view.fade = coverage;
             if (config.distantFadeDistance > 0)
             {
                 // At a distance of radius times distantFadeDistance the ratio is 1, so the fade

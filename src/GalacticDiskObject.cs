@@ -286,7 +286,6 @@ namespace GalacticDisk
                 spin = (float)(Planetarium.GetUniversalTime() / config.rotationPeriod
                                 % 1.0 * 360.0);
 
-            Quaternion localRotation;
             if (config.alignRotationToOrbit && orbitBody != null && orbitBody.orbit != null)
             {
                 Vector3 orbitNormal = orbitBody.orbit.GetOrbitNormal();
@@ -298,21 +297,20 @@ namespace GalacticDisk
 
                 // With spinAroundDiskAxis, spin turns about the aligned disk's own axis. Otherwise
                 // it is added to rotationY before alignment.
-                localRotation = config.spinAroundDiskAxis
+                diskRotation = config.spinAroundDiskAxis
                     ? Quaternion.AngleAxis(config.rotationY, Vector3.up) *
                         orbitAlignment * Quaternion.AngleAxis(spin, Vector3.up)
                     : orbitAlignment * Quaternion.Euler(0f, config.rotationY + spin, 0f);
             }
             else
             {
-                localRotation = config.spinAroundDiskAxis
+                diskRotation = config.spinAroundDiskAxis
                     ? Quaternion.Euler(config.rotationX, config.rotationY, config.rotationZ) *
                         Quaternion.AngleAxis(spin, Vector3.up)
                     : Quaternion.Euler(config.rotationX, config.rotationY + spin,
                         config.rotationZ);
             }
 
-            diskRotation = localRotation;
             rotationConfig = config;
             rotationFrame = Time.frameCount;
         }

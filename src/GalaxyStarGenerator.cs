@@ -99,12 +99,10 @@ namespace GalacticDisk
                     color.g = Mathf.Clamp01(color.g + (Next(random) - .5f) * .06f);
                     color.b = Mathf.Clamp01(color.b + (Next(random) - .5f) * .06f);
                 }
-                float maxSize = settings.maxStarSize, falloff = settings.minStarSize;
-                Vector2 r2 = new Vector2(position.x, position.z);
                 // Size falls from maxStarSize at the centre to minStarSize at the rim, measured in
                 // the disk plane, then is scaled by 0.7–1.3. With max 2 and min 1 at half radius:
                 // 1.5 × (0.7..1.3) = 1.05..1.95, inside the clamp.
-                size = Mathf.Clamp(Mathf.Lerp(maxSize, falloff, r2.magnitude / settings.galaxyRadius) * Mathf.Lerp(.7f, 1.3f, Next(random)), settings.minStarSize, settings.maxStarSize);
+                size = Mathf.Clamp(Mathf.Lerp(settings.maxStarSize, settings.minStarSize, new Vector2(position.x, position.z).magnitude / settings.galaxyRadius) * Mathf.Lerp(.7f, 1.3f, Next(random)), settings.minStarSize, settings.maxStarSize);
                 stars[i] = new GalaxyStar { position = position, color = color, size = size };
             }
             return stars;
