@@ -305,7 +305,7 @@ namespace GalacticDisk
             }
             if (c.alignRotationToOrbit && c.inheritBodyRotation)
                 result.warnings.Add("inheritBodyRotation also rotates the orbit-aligned disk plane with the body.");
-            if (c.usesTexture && !System.IO.File.Exists(c.texturePath))
+            if (c.usesTexture && !File.Exists(c.texturePath))
                 result.warnings.Add("texturePath was not found; the default particle texture will be used.");
             if (c.renderMode == DiskRenderMode.Volumetric && c.usesTexture)
                 result.warnings.Add("usesTexture and texturePath only affect Particles mode.");

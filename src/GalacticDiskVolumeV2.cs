@@ -149,7 +149,7 @@ static class GalaxyStructureV2 {
   // r is a fraction of galaxyRadius here. DeltaAngle gives the wrapped signed difference in
   // degrees, so 350° against 10° is 20°. Arm terms are summed unnormalized, so overlaps can exceed
   // 1, and zero arms return 0. Branch lobes use sigma width*sqrt(.6).
-  float result=0;for(int arm=0;arm<s.armCount;arm++){float d=Mathf.DeltaAngle((Angle(s,r*s.galaxyRadius,arm,false)+offset)*Mathf.Rad2Deg,angle*Mathf.Rad2Deg)*Mathf.Deg2Rad;result+=Mathf.Exp(-.5f*d*d/(width*width));float bw=GalaxyStructureV2.BranchWeight(s,r,arm);if(bw>0){d=Mathf.DeltaAngle((Angle(s,r*s.galaxyRadius,arm,true)+offset)*Mathf.Rad2Deg,angle*Mathf.Rad2Deg)*Mathf.Deg2Rad;result+=bw*Mathf.Exp(-.5f*d*d/(width*width*.6f));}}return result;
+  float result=0;for(int arm=0;arm<s.armCount;arm++){float d=Mathf.DeltaAngle((Angle(s,r*s.galaxyRadius,arm,false)+offset)*Mathf.Rad2Deg,angle*Mathf.Rad2Deg)*Mathf.Deg2Rad;result+=Mathf.Exp(-.5f*d*d/(width*width));float bw=BranchWeight(s,r,arm);if(bw>0){d=Mathf.DeltaAngle((Angle(s,r*s.galaxyRadius,arm,true)+offset)*Mathf.Rad2Deg,angle*Mathf.Rad2Deg)*Mathf.Deg2Rad;result+=bw*Mathf.Exp(-.5f*d*d/(width*width*.6f));}}return result;
  }
 }
 static class GalaxyDetailNoise {

@@ -128,7 +128,7 @@ namespace GalacticDisk
             var embeddedName = ResourcePrefix + "galacticdisk-" + platform + ".bundle";
             // openEmbedded returns null when no resource is present, and the null check skips the
             // embedded attempt.
-            using (var source = openEmbedded.Invoke(embeddedName))
+            using (var source = openEmbedded(embeddedName))
             if (source != null) using (var buffer = new MemoryStream())
             {
                 source.CopyTo(buffer);
