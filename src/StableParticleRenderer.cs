@@ -110,10 +110,10 @@ namespace GalacticDisk
             }
             Transform root = transform.parent;
             distant.Evaluate(camera, root, drawExtents, draws.distant);
-            Vector3 cameraInGalaxy = DistantGalaxy.CameraOffset(camera, root, config.objectScale);
+            Vector3 cameraOffset = DistantGalaxy.CameraOffset(camera, root, config.objectScale);
             // Opacity is evaluated at the camera position in the disk's unrotated frame, which is
             // the negated offset with the root rotation undone.
-            float opacity = DiskOpacity.Evaluate(config, camera, Quaternion.Inverse(root.rotation) * -cameraInGalaxy);
+            float opacity = DiskOpacity.Evaluate(config, camera, Quaternion.Inverse(root.rotation) * -cameraOffset);
             draws.commands.Clear();
             // With zero detail the whole disk collapses to one dot, and no star meshes are
             // recorded.
@@ -126,8 +126,8 @@ namespace GalacticDisk
             }
             // Meshes are drawn with an identity matrix, so all placement and rotation comes from
             // _GalaxyToView.
-            Matrix4x4 local = DiskCamera.Rotation(camera) * Matrix4x4.TRS(cameraInGalaxy, root.rotation, Vector3.one);
-            draws.properties.SetMatrix("_GalaxyToView", local); draws.properties.SetFloat("_GalaxyWorldScale", config.objectScale);
+            Matrix4x4 galaxyToView = DiskCamera.Rotation(camera) * Matrix4x4.TRS(cameraOffset, root.rotation, Vector3.one);
+            draws.properties.SetMatrix("_GalaxyToView", galaxyToView); draws.properties.SetFloat("_GalaxyWorldScale", config.objectScale);
             // Multiplying by detail fades the stars out as the disk approaches its dot form.
             draws.properties.SetFloat("_OpacityMultiplier", opacity * draws.distant.detail);
             draws.commands.Clear();
